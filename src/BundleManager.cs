@@ -257,7 +257,7 @@ public class BundleManager : MonoBehaviour {
         } else {
             storedList.Clear();
             var baseDir = AssetBundles.BundleFileUtil.GetRealBundleDir();
-            yield return AssetBundles.DownloadedBundleListCache.CollectDownloadedBundleInfos(storedList, _settings.cryptoKey128, baseDir, baseDir);
+            yield return AssetBundles.DownloadedBundleListCache.CollectDownloadedBundleInfos(storedList, _settings.cryptoKey128, baseDir, baseDir, 0f, 1f);
             if (AssetBundles.DownloadedBundleListCache.Save(storedList, _settings.cryptoKey128)) {
                 SetDownloadedBundleListCacheDirty(false);
             }
@@ -304,7 +304,7 @@ public class BundleManager : MonoBehaviour {
             byte[] result;
             // The compression format comes from settings and is not detected from the file.
             if(_settings.useLzmaZip2){
-                result = LzmaUtil.Do(fileBytes, false);
+                result = LzmaUtil.Do(fileBytes, false, 0);
             }
             else{
                 result = LZ4Util.Do(fileBytes, false);
