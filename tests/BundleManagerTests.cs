@@ -49,6 +49,14 @@ public class BundleManagerTests : ServerTest
         Assert.Contains("No manifest", manager.Result.Exception.Message);
 
         RestartManager();
+        Publish();
+        UnityEngine.Application.internetReachability = UnityEngine.NetworkReachability.NotReachable;
+        manager = StartBundles();
+        Assert.False(manager.Result.Success);
+        Assert.Contains("Unable to reach internet", manager.Result.Exception.Message);
+
+        RestartManager();
+        UnityEngine.Application.internetReachability = UnityEngine.NetworkReachability.ReachableViaLocalAreaNetwork;
         Server.Dispose();
         manager = StartBundles();
         Assert.False(manager.Result.Success);
@@ -164,10 +172,11 @@ public class BundleManagerTests : ServerTest
         StartBundles();
         var common = BundleManager.Instance.GetBundleInfo("common");
         var ui = BundleManager.Instance.GetBundleInfo("ui");
-        string WritePartial(RemoteBundleInfo info, bool spoil)
+        var hero = BundleManager.Instance.GetBundleInfo("hero.sd");
+        string WritePartial(RemoteBundleInfo info, bool spoil, bool whole = false)
         {
             var zip2 = File.ReadAllBytes(Path.Combine(ServerDir, "rev1", info.bundleName + ".zip2"));
-            var part = zip2.Take(zip2.Length / 2).ToArray();
+            var part = zip2.Take(whole ? zip2.Length : zip2.Length / 2).ToArray();
             if (spoil) part[5] ^= 0x55;
             string temp = BundleFileUtil.GetTempBundlePath(info.af_hash, info.md_hash);
             File.WriteAllBytes(temp, part);
@@ -177,6 +186,9 @@ public class BundleManagerTests : ServerTest
 
         WritePartial(common, false);
         Assert.True(Download(new Dictionary<string, RemoteBundleInfo> { { "common", common } }).Result.Success);
+        // A whole file held already is answered 416 with its own length, and counts as complete.
+        WritePartial(hero, false, true);
+        Assert.True(Download(new Dictionary<string, RemoteBundleInfo> { { "hero.sd", hero } }).Result.Success);
         // A spoiled first half shows that the rest was appended to it rather than fetched whole.
         WritePartial(ui, true);
         Assert.False(Download(new Dictionary<string, RemoteBundleInfo> { { "ui", ui } }).Result.Success);
