@@ -50,16 +50,6 @@ public abstract class EngineTest : IDisposable
             Thread.Sleep(1);
         }
     }
-
-    protected static void RunFor(int millis)
-    {
-        var end = DateTime.UtcNow.AddMilliseconds(millis);
-        while (DateTime.UtcNow < end)
-        {
-            Engine.RunFrame();
-            Thread.Sleep(1);
-        }
-    }
 }
 
 // A patch server on 127.0.0.1 serving the revisions packed from the bundles under BuildDir.
