@@ -32,7 +32,6 @@ public abstract class EngineTest : IDisposable
 
     public virtual void Dispose()
     {
-        Application.isPlaying = true;
         BundleManager.DestroyExplicit();
         BundleConfigManager.DestroyExplicit();
         WebCacheManager.DestroyExplicit();
