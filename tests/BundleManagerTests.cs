@@ -82,6 +82,7 @@ public class BundleManagerTests : ServerTest
             Assert.True(File.Exists(RealPath(info.bundleName) + BundleFileUtil.hashSuffix));
             var progress = downloader.ProgressMap[info];
             Assert.Equal(progress.downloadRequired, progress.downloadProgress);
+            Assert.Equal(progress.decompressRequired, progress.decompressProgress);
         }
         Assert.Empty(Directory.GetFiles(BundleFileUtil.GetTempBundleDir()));
         Assert.True(DownloadedBundleListCache.Exists());

@@ -76,6 +76,11 @@ namespace AssetBundles
                 {
                     // LZ4Util returns null for input it can't decode, and writing null throws.
                     LZ4Util.Do(_tempPath, _realPath, false);
+                    if (_progressCallback != null)
+                    {
+                        int written = (int)new FileInfo(_realPath).Length;
+                        _progressCallback(this, written, written);
+                    }
                 }
             }
             catch (Exception e)
