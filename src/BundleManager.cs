@@ -844,6 +844,7 @@ public class BundleManager : MonoBehaviour {
         foreach (var kv in _bundleLockMap) {
             kv.Value.ForceClear(unloadAllLoadedObjects);
         }
+        _numLoadedTotal = _numCachesTotal = _numLockedTotal = 0;
     }
 
     bool CheckBundleLockAccess(string bundleName) {

@@ -12,11 +12,13 @@ public class LoadTests : ServerTest
         MakeGameBundles();
         PatchServerStandIn.PatchPacker.MakeBundle(Path.Combine(BuildDir, "world"), new System.Collections.Generic.Dictionary<string, string> {
             { "assets/scenes/town.unity", "scene" } });
-        MakeBundle(Platform, "AssetBundleManifest", "common\nui: common\nhero.hd: common\nhero.sd: common\nworld: common");
+        PatchServerStandIn.PatchPacker.MakeBundle(Path.Combine(BuildDir, "odd"), new System.Collections.Generic.Dictionary<string, string> {
+            { "assets/odd.v2/readme", "read me" }, { "assets/odd.v2/chart.csv", "1,2" } });
+        MakeBundle(Platform, "AssetBundleManifest", "common\nui: common\nhero.hd: common\nhero.sd: common\nworld: common\nodd");
         Publish();
         var manager = StartBundles("rev1", false, "hd");
         var stack = new System.Collections.Generic.Dictionary<string, AssetBundles.RemoteBundleInfo>();
-        manager.StackDownloadEssential(stack, new[] { "ui", "common", "world" });
+        manager.StackDownloadEssential(stack, new[] { "ui", "common", "world", "odd" });
         Assert.True(Download(stack).Result.Success);
         return manager;
     }
@@ -100,9 +102,14 @@ public class LoadTests : ServerTest
         Assert.Equal(1, manager.CollectCaches(0, 0));
         Assert.False(common);
 
+        manager.Cache("world");
         manager.Lock("ui");
         manager.ForceClear();
         Assert.Equal(0, manager.GetLockCount("ui"));
+        // ForceClear zeroes the totals, so two fresh caches are within a maximum of two.
+        manager.Cache("common");
+        manager.Cache("odd");
+        Assert.Equal(0, manager.CollectCaches(1, 2));
     }
 
     [Fact]
