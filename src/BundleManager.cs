@@ -1690,7 +1690,7 @@ public class BundleManager : MonoBehaviour {
                     return true;
                 }
 
-                int iPivot0 = iName.LastIndexOf('.');
+                int iPivot0 = iName.LastIndexOf('.') > iName.LastIndexOf('/') ? iName.LastIndexOf('.') : -1;
                 int iPivotCharCount = iPivot0 < 0 ? 0 : (iName.Length - iPivot0);
                 string noExtensionIname = iName;
                 if (iPivotCharCount > 0) {
@@ -1710,7 +1710,7 @@ public class BundleManager : MonoBehaviour {
                     }
 
                     string noExtensionIname2 = iName2;
-                    // Reuses the extension length measured on the full path, e.g. 4 for '.png'.
+                    // Reuses the extension length measured after the last '/', e.g. 4 for '.png'.
                     if (iPivotCharCount > 0) {
                         noExtensionIname2 = noExtensionIname2.Substring(0, noExtensionIname2.Length - iPivotCharCount);
                         if (lwrName == noExtensionIname2) {

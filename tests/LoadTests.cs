@@ -67,6 +67,9 @@ public class LoadTests : ServerTest
         foreach (var name in new[] { "assets/ui/greeting.txt", "ASSETS/UI/GREETING", "greeting.txt", "Greeting" })
             Assert.True(BundleManager.IsBundleAssetExists("ui", name), name);
         Assert.False(BundleManager.IsBundleAssetExists("ui", "greet"));
+        // A '.' in a folder name is no extension.
+        Assert.True(BundleManager.IsBundleAssetExists("odd", "chart"));
+        Assert.False(BundleManager.IsBundleAssetExists("odd", "assets/odd"));
         Assert.True(manager.GetBundleInfo("ui").downloaded);
         Assert.Null(manager.GetBundleInfo("nothing"));
         Assert.Equal(new[] { "common" }, manager.GetDependencies("world"));
