@@ -1690,8 +1690,8 @@ public class BundleManager : MonoBehaviour {
                     return true;
                 }
 
-                int iPivot0 = iName.LastIndexOf('.') > iName.LastIndexOf('/') ? iName.LastIndexOf('.') : -1;
-                int iPivotCharCount = iPivot0 < 0 ? 0 : (iName.Length - iPivot0);
+                int iPivot0 = iName.LastIndexOf('.');
+                int iPivotCharCount = iPivot0 <= iName.LastIndexOf('/') ? 0 : (iName.Length - iPivot0);
                 string noExtensionIname = iName;
                 if (iPivotCharCount > 0) {
                     noExtensionIname = iName.Substring(0, iName.Length - iPivotCharCount);
