@@ -21,6 +21,7 @@ public class BundleManagerTests : ServerTest
     {
         MakeGameBundles();
         Publish();
+        Server.AcceptRanges = "none"; // fresh downloads need no ranges
         var manager = StartBundles();
         Assert.True(manager.Result.Success);
         Assert.Equal(new[] { "common", "hero.hd", "hero.sd", "ui" }, BundleManager.GetAllBundleNames().OrderBy(n => n));

@@ -162,7 +162,7 @@ public class DownloadWorker {
 							}
 						}
 					} else {
-						if (response.HasHeaderWithValue("accept-ranges", "none")) {
+						if (resumePos > 0 && response.HasHeaderWithValue("accept-ranges", "none")) {
 							reqetstCanceled = true;
 							_resumeSupported = false;
 							throw new Exception(string.Format("{0} Server doesn't supports the 'Range' header! The file can't be downloaded in parts.", _logTag));

@@ -305,7 +305,7 @@ public class DownloadWorkerCached {
 							}
 						}
 					} else {
-						if (response.HasHeaderWithValue("accept-ranges", "none")) {
+						if (resumePos > 0 && response.HasHeaderWithValue("accept-ranges", "none")) {
 							// Range is not supported on server side
 							reqetstCanceled = true;
 							_resumeSupported = false;

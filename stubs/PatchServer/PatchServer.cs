@@ -22,6 +22,9 @@ namespace PatchServerStandIn {
 
 		public string BaseUrl { get; private set; }
 
+		/// <summary>The Accept-Ranges header sent with each file ("bytes" unless set).</summary>
+		public string AcceptRanges { get; set; } = "bytes";
+
 		public void Start() {
 			_listener = new TcpListener(IPAddress.Loopback, 0);
 			_listener.Start();
@@ -122,7 +125,7 @@ namespace PatchServerStandIn {
 						}
 					}
 				}
-				head.Append("Accept-Ranges: bytes\r\n");
+				head.Append("Accept-Ranges: ").Append(AcceptRanges).Append("\r\n");
 				head.Append("ETag: \"").Append(length.ToString("x")).Append('-').Append(file.LastWriteTimeUtc.Ticks.ToString("x")).Append("\"\r\n");
 				head.Append("Last-Modified: ").Append(file.LastWriteTimeUtc.ToString("r", CultureInfo.InvariantCulture)).Append("\r\n");
 				head.Append("Content-Type: application/octet-stream\r\n");
