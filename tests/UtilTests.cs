@@ -52,6 +52,19 @@ public class UtilTests : EngineTest
     }
 
     [Fact]
+    public void BundleScanKeepsTheHashesOfAnOldTwoFieldHashFile()
+    {
+        string dir = Path.Combine(RootDir, "scan") + "/";
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(dir + "old", "bundle");
+        File.WriteAllText(dir + "old" + AssetBundles.BundleFileUtil.hashSuffix, BasicCrypto.Encrypt(Key, "af1|tt1"));
+        var list = new System.Collections.Generic.Dictionary<string, AssetBundles.RemoteBundleInfo>();
+        var scan = AssetBundles.DownloadedBundleListCache.CollectDownloadedBundleInfos(list, Key, dir, dir, 0f, 1f);
+        while (scan.MoveNext()) { }
+        Assert.Equal(new[] { "af1", "tt1", "-" }, new[] { list["old"].af_hash, list["old"].tt_hash, list["old"].md_hash });
+    }
+
+    [Fact]
     public void MainThreadUtilRunsQueuedWorkOnTheMainThreadAtTheNextFrame()
     {
         var util = MainThreadUtil.Instance;

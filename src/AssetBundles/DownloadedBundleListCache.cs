@@ -148,7 +148,7 @@ public class DownloadedBundleListCache {
 					try {
 						var cryptedInfo = File.ReadAllText(hashPath);
 						hashValues = BasicCrypto.Decrypt(cryptoKey128, cryptedInfo).Split('|');
-						if (hashValues.Length < 3) {
+						if (hashValues.Length < 2) {
 							throw new Exception();
 						}
 					} catch (Exception) {
