@@ -86,16 +86,18 @@ public class BundleConfigManager : MonoBehaviour
 		if( _callback == null )
 			return;
 
+		// Cleared before the call, so a callback that calls StartManager again keeps the new one.
+		var callback = _callback;
+		_callback = null;
+
 		try
 		{
-			_callback.Invoke( this, exception );
+			callback.Invoke( this, exception );
 		}
 		catch( Exception e )
 		{
 			Debug.LogException( e );
 		}
-
-		_callback = null;
 	}
 
 	/// <summary>

@@ -11,13 +11,17 @@ public class ConfigTests : ServerTest
         File.WriteAllText(Path.Combine(dir, "config_123.jx"), json);
     }
 
+    BundleConfig.Settings NewSettings()
+    {
+        return new BundleConfig.Settings {
+            baseUrl = Server.BaseUrl.TrimEnd('/'), version = "1.2.3", position = "Top", language = "EN" };
+    }
+
     Exception Fetch()
     {
         Exception error = null;
         bool done = false;
-        BundleConfigManager.Instance.StartManager(new BundleConfig.Settings {
-            baseUrl = Server.BaseUrl.TrimEnd('/'), version = "1.2.3", position = "Top", language = "EN"
-        }, (m, e) => { error = e; done = true; });
+        BundleConfigManager.Instance.StartManager(NewSettings(), (m, e) => { error = e; done = true; });
         RunUntil(() => done);
         return error;
     }
@@ -50,5 +54,14 @@ public class ConfigTests : ServerTest
         WriteConfig("{\"market_url\":\"market://game\",\"select_server\":\"dev\"," + Servers + "}");
         Assert.NotNull(Fetch());
         Assert.Null(BundleConfigManager.Instance.Config);
+
+        // A callback that retries after the failure hears the retry's outcome.
+        Exception retry = new Exception();
+        BundleConfigManager.Instance.StartManager(NewSettings(), (m, e) => {
+            WriteConfig("{\"market_url\":\"m\",\"select_server\":\"live\"," + Servers + "}");
+            m.StartManager(NewSettings(), (m2, e2) => retry = e2);
+        });
+        RunUntil(() => retry == null);
+        Assert.Equal("game.local", BundleConfigManager.Instance.Config.game_server_host);
     }
 }
