@@ -990,10 +990,11 @@ public class BundleManager : MonoBehaviour {
             metaMap.Add(meta, metaCount);
         }
 
+        int oldUsrCount = info.usrRefCount[0];
         refCountBucket[0] += inc;
 
-        // Only the step from unreferenced to referenced loads the file and locks the dependencies.
-        // Further locks only add to the counts.
+        // Only the step from unreferenced to referenced loads the file. Further locks only add to
+        // the counts.
         if (oldCount <= 0 && newCount > 0) {
             ++_numLockedTotal;
 
@@ -1012,38 +1013,36 @@ public class BundleManager : MonoBehaviour {
                     if (_logI) Debug.LogErrorFormat("{0} _Increment '{1}': Loading failed", _logTag, info.bundleName);
                 }
             }
-
-            // Dependencies
-            if (user) {
-                string[] deps = GetDependencies(info.bundleName);
-                if (deps != null) {
-                    for (int i = 0; i < deps.Length; ++i) {
-                        var subInfo = _bundleLockMap[deps[i]];
-                        // A dependent locks each dependency with its own BundleLockInfo as meta.
-                        // GetLastAccessBundle and PrintLockStats cast the depRefMetas keys back to
-                        // BundleLockInfo. Only user locks cascade: the list from
-                        // GetAllDependencies already holds indirect dependencies, so dependency
-                        // locks stop here.
-                        _IncrementEx(subInfo, info, 1, false, timeNow);
-                        if (subInfo.depRefCount[0] <= 0) if (_logI) Debug.LogErrorFormat("{0} _Increment '{1}': Could not dependent-lock on '{2}'", _logTag, info.bundleName, subInfo.bundleName);
-                    }
-                }
-            }
         } else if (oldCount > 0 && newCount <= 0) {
             --_numLockedTotal;
 
             info.time = timeNow;
             ++_numCachesTotal;
             if (_logV && _logLockInfo) Debug.LogFormat("{0} _Increment '{1}': locked/caches = {2}/{3}", _logTag, info.bundleName, _numLockedTotal, _numCachesTotal);
+        }
 
-            // Revert-Dependencies
-            if (user) {
-                string[] deps = GetDependencies(info.bundleName);
-                if (deps != null) {
-                    for (int i = 0; i < deps.Length; ++i) {
-                        var subInfo = _bundleLockMap[deps[i]];
-                        _IncrementEx(subInfo, info, -1, false, timeNow);
-                    }
+        // Dependencies are held while the bundle has user locks, whether or not dependents also
+        // lock it, so the same step that locks them releases them.
+        if (user && oldUsrCount <= 0 && info.usrRefCount[0] > 0) {
+            string[] deps = GetDependencies(info.bundleName);
+            if (deps != null) {
+                for (int i = 0; i < deps.Length; ++i) {
+                    var subInfo = _bundleLockMap[deps[i]];
+                    // A dependent locks each dependency with its own BundleLockInfo as meta.
+                    // GetLastAccessBundle and PrintLockStats cast the depRefMetas keys back to
+                    // BundleLockInfo. Only user locks cascade: the list from
+                    // GetAllDependencies already holds indirect dependencies, so dependency
+                    // locks stop here.
+                    _IncrementEx(subInfo, info, 1, false, timeNow);
+                    if (subInfo.depRefCount[0] <= 0) if (_logI) Debug.LogErrorFormat("{0} _Increment '{1}': Could not dependent-lock on '{2}'", _logTag, info.bundleName, subInfo.bundleName);
+                }
+            }
+        } else if (user && oldUsrCount > 0 && info.usrRefCount[0] <= 0) {
+            string[] deps = GetDependencies(info.bundleName);
+            if (deps != null) {
+                for (int i = 0; i < deps.Length; ++i) {
+                    var subInfo = _bundleLockMap[deps[i]];
+                    _IncrementEx(subInfo, info, -1, false, timeNow);
                 }
             }
         }

@@ -14,11 +14,12 @@ public class LoadTests : ServerTest
             { "assets/scenes/town.unity", "scene" } });
         PatchServerStandIn.PatchPacker.MakeBundle(Path.Combine(BuildDir, "odd"), new System.Collections.Generic.Dictionary<string, string> {
             { "assets/odd.v2/readme", "read me" }, { "assets/odd.v2/chart.csv", "1,2" } });
-        MakeBundle(Platform, "AssetBundleManifest", "common\nui: common\nhero.hd: common\nhero.sd: common\nworld: common\nodd");
+        MakeBundle("hud", "assets/hud/bar.txt", "bar");
+        MakeBundle(Platform, "AssetBundleManifest", "common\nui: common\nhero.hd: common\nhero.sd: common\nworld: common\nodd\nhud: ui common");
         Publish();
         var manager = StartBundles("rev1", false, "hd");
         var stack = new System.Collections.Generic.Dictionary<string, AssetBundles.RemoteBundleInfo>();
-        manager.StackDownloadEssential(stack, new[] { "ui", "common", "world", "odd" });
+        manager.StackDownloadEssential(stack, new[] { "ui", "common", "world", "odd", "hud" });
         Assert.True(Download(stack).Result.Success);
         return manager;
     }
@@ -113,6 +114,24 @@ public class LoadTests : ServerTest
         manager.Cache("common");
         manager.Cache("odd");
         Assert.Equal(0, manager.CollectCaches(1, 2));
+
+        // ui's own dependency lock on common lasts while ui is user-locked, whichever of ui's
+        // user lock and hud's dependency lock on it comes first or goes first.
+        common = manager.Cache("common");
+        manager.Lock("ui");
+        manager.Lock("hud");
+        manager.Unlock("ui");
+        manager.Unlock("hud");
+        manager.CollectAllCaches();
+        Assert.False(common);
+        common = manager.Cache("common");
+        manager.Lock("hud");
+        manager.Lock("ui");
+        manager.Unlock("hud");
+        manager.CollectAllCaches();
+        Assert.True(common);
+        manager.Unlock("ui");
+
     }
 
     [Fact]
