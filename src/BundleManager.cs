@@ -1011,6 +1011,12 @@ public class BundleManager : MonoBehaviour {
                     ++_numLoadedTotal;
                 } else {
                     if (_logI) Debug.LogErrorFormat("{0} _Increment '{1}': Loading failed", _logTag, info.bundleName);
+                    // A failed load takes the lock back, so a caller given null owes no Unlock and
+                    // the next Lock loads the file again.
+                    metaMap[meta] = metaCount - inc;
+                    refCountBucket[0] -= inc;
+                    --_numLockedTotal;
+                    return;
                 }
             }
         } else if (oldCount > 0 && newCount <= 0) {

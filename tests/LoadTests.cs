@@ -132,6 +132,13 @@ public class LoadTests : ServerTest
         Assert.True(common);
         manager.Unlock("ui");
 
+        // A bundle that fails to load takes no lock, and loads once its file is back.
+        string world = AssetBundles.BundleFileUtil.GetRealBundlePath("world");
+        File.Move(world, world + ".away");
+        Assert.Null(manager.Lock("world"));
+        Assert.Equal(0, manager.GetLockCount("world"));
+        File.Move(world + ".away", world);
+        Assert.NotNull(manager.Lock("world"));
     }
 
     [Fact]
