@@ -611,6 +611,13 @@ public class BundleManager : MonoBehaviour {
                 yield return request;
                 this._assetBundleManifest = request.asset as AssetBundleManifest;
             }
+            if (_assetBundleManifest == null) {
+                if (ab != null) Unlock(_manifestAssetName, this);
+                string err = string.Format("{0} No AssetBundleManifest in the manifest bundle", _logTag);
+                if (_logI) Debug.LogError(err);
+                Result.OnError(callback, new Exception(err));
+                yield break;
+            }
         }
 
         foreach (var kv in storedList) {

@@ -49,6 +49,12 @@ public class BundleManagerTests : ServerTest
         Assert.False(manager.Result.Success);
         Assert.Contains("No manifest", manager.Result.Exception.Message);
 
+        MakeBundle(Platform, "other", "no manifest asset");
+        Publish();
+        RestartManager();
+        Assert.Contains("No AssetBundleManifest", StartBundles().Result.Exception.Message);
+
+
         RestartManager();
         Publish();
         UnityEngine.Application.internetReachability = UnityEngine.NetworkReachability.NotReachable;
