@@ -640,7 +640,7 @@ public class BundleManager : MonoBehaviour {
                     deps[i] = RemapVariantName(deps[i]);
                 }
 
-                _dependencies.Add(key, deps);
+                _dependencies[key] = deps;
             }
         }
 
@@ -957,7 +957,8 @@ public class BundleManager : MonoBehaviour {
     Dictionary<string, BundleLockInfo> _bundleLockMap = new Dictionary<string, BundleLockInfo>();
 
     void NewBundleLockInfo(string bundleName) {
-        _bundleLockMap.Add(bundleName, new BundleLockInfo(bundleName));
+        // A later StartManager keeps the entries, and the bundles they hold, of the earlier one.
+        if (!_bundleLockMap.ContainsKey(bundleName)) _bundleLockMap.Add(bundleName, new BundleLockInfo(bundleName));
     }
 
     void _IncrementEx(BundleLockInfo info, object meta, int inc, bool user, long timeNow) {

@@ -54,6 +54,15 @@ public class BundleManagerTests : ServerTest
         RestartManager();
         Assert.Contains("No AssetBundleManifest", StartBundles().Result.Exception.Message);
 
+        // A start that failed on the manifest download can be tried again.
+        MakeGameBundles();
+        Publish();
+        File.Move(Path.Combine(ServerDir, "rev1", Platform + ".zip2"), Path.Combine(RootDir, "manifest.zip2"));
+        RestartManager();
+        Assert.False(StartBundles().Result.Success);
+        File.Move(Path.Combine(RootDir, "manifest.zip2"), Path.Combine(ServerDir, "rev1", Platform + ".zip2"));
+        Assert.True(StartBundles().Result.Success);
+        Assert.True(StartBundles().Result.Success); // and once more after it started
 
         RestartManager();
         Publish();
