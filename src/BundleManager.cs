@@ -1415,7 +1415,9 @@ public class BundleManager : MonoBehaviour {
     }
 
     public static T[] LoadAllAssets<T>(string bundleName) where T : UnityEngine.Object {
-        return LoadAllAssets(bundleName, typeof(T)) as T[];
+        var assets = LoadAllAssets(bundleName, typeof(T));
+        // The engine returns a plain Object[], so each element is cast on its own.
+        return assets == null ? null : Array.ConvertAll(assets, asset => asset as T);
     }
 
     static public LoadAssetTracker LoadAssetAsync(string bundleName, string assetName, Type type) {

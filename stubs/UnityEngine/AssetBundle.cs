@@ -75,10 +75,8 @@ namespace UnityEngine
         // The array's element type is the asked type, so `as T[]` works.
         public Object[] LoadAllAssets(Type type)
         {
-            var found = entries.Select(e => Load(e, type)).Where(o => o != null).ToList();
-            var result = (Object[])Array.CreateInstance(type, found.Count);
-            for (var i = 0; i < found.Count; i++) result[i] = found[i];
-            return result;
+            // A plain Object[], whatever the type asked for.
+            return entries.Select(e => Load(e, type)).Where(o => o != null).ToArray();
         }
 
         public string[] GetAllAssetNames() => entries.Select(e => e.path.ToLowerInvariant()).ToArray();
