@@ -69,7 +69,12 @@ public class MainThreadUtil : MonoBehaviour {
 		}
 		if (works != null) {
 			for (var i = 0; i < works.Count; i++) {
-				works[i]();
+				// A failing item is logged, and the rest of the batch still runs.
+				try {
+					works[i]();
+				} catch (Exception e) {
+					Debug.LogException(e);
+				}
 			}
 		}
 	}

@@ -75,6 +75,13 @@ public class UtilTests : EngineTest
         Assert.Null(ranOn);
         Engine.RunFrame();
         Assert.Same(util.MainThread, ranOn);
+
+        // A failing item does not cost the rest of its batch.
+        bool ranAfter = false;
+        util.Queue(() => throw new InvalidOperationException());
+        util.Queue(() => ranAfter = true);
+        Engine.RunFrame();
+        Assert.True(ranAfter);
     }
 
     [Fact]
