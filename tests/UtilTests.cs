@@ -85,6 +85,25 @@ public class UtilTests : EngineTest
     }
 
     [Fact]
+    public void ResultInfoLogsAFailingCallback()
+    {
+        var log = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(log);
+        UnityEngine.Debug.enabled = true;
+        try
+        {
+            new AssetBundles.ResultInfo<object>(this, "[job]").OnSuccess(x => throw new InvalidOperationException("callback failed"));
+        }
+        finally
+        {
+            UnityEngine.Debug.enabled = false;
+            Console.SetOut(console);
+        }
+        Assert.Contains("callback failed", log.ToString());
+    }
+
+    [Fact]
     public void UIDisableInStableHidesItsObjectOnAwake()
     {
         var go = new GameObject("panel");

@@ -110,14 +110,14 @@ namespace AssetBundles
 
             if (callback != null)
             {
-                // Exceptions thrown by the callback are swallowed and not logged.
+                // Exceptions thrown by the callback are logged and not rethrown.
                 try
                 {
                     callback(_caller);
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
-
+                    Debug.LogException(e);
                 }
             }
         }
