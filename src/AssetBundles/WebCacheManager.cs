@@ -217,8 +217,7 @@ namespace AssetBundles
                         {
                             byte[] bytes = System.IO.File.ReadAllBytes(localPath);
                             // LoadImage replaces the given texture's content and size.
-                            texture.LoadImage(bytes);
-                            success = true;
+                            success = texture.LoadImage(bytes);
                         }
                         catch (Exception e)
                         {
