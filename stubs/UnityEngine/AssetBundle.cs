@@ -72,10 +72,9 @@ namespace UnityEngine
 
         public AssetBundleRequest LoadAssetAsync<T>(string name) => LoadAssetAsync(name, typeof(T));
 
-        // The array's element type is the asked type, so `as T[]` works.
+        // A plain Object[], whatever the type asked for, as the engine returns.
         public Object[] LoadAllAssets(Type type)
         {
-            // A plain Object[], whatever the type asked for.
             return entries.Select(e => Load(e, type)).Where(o => o != null).ToArray();
         }
 
