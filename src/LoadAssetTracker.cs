@@ -10,7 +10,7 @@ public class LoadAssetTracker : CustomYieldInstruction {
 		Request, Operation, Asset, Callback
 	}
 	private Source _source;
-	private object _unlcokMeta;
+	private object _unlockMeta;
 	private string _bundleName;
 	private AssetBundleRequest _request;
 	private AsyncOperation _operation;
@@ -21,25 +21,25 @@ public class LoadAssetTracker : CustomYieldInstruction {
 	/// <summary>
 	/// A null source returns null instead of a tracker.
 	/// </summary>
-	public static LoadAssetTracker FromRequest(object unlcokMeta, string bundleName, AssetBundleRequest request) {
+	public static LoadAssetTracker FromRequest(object unlockMeta, string bundleName, AssetBundleRequest request) {
 		if (request == null) {
 			return null;
 		}
 		var tracker = new LoadAssetTracker { 
 			_source = Source.Request,
-			_unlcokMeta = unlcokMeta,
+			_unlockMeta = unlockMeta,
 			_bundleName = bundleName, 
 			_request = request
 		};
 		return tracker;
 	}
-	public static LoadAssetTracker FromOperation(object unlcokMeta, string bundleName, AsyncOperation operation) {
+	public static LoadAssetTracker FromOperation(object unlockMeta, string bundleName, AsyncOperation operation) {
 		if (operation == null) {
 			return null;
 		}
 		var tracker = new LoadAssetTracker { 
 			_source = Source.Operation,
-			_unlcokMeta = unlcokMeta,
+			_unlockMeta = unlockMeta,
 			_bundleName = bundleName,
 			_operation = operation
 		};
@@ -103,7 +103,7 @@ public class LoadAssetTracker : CustomYieldInstruction {
 			// This runs only on the first check that sees completion. Later calls return early
 			// above, so Unlock is called at most once.
 			if (_done && !string.IsNullOrEmpty(_bundleName)) {
-				BundleManager.Instance.Unlock(_bundleName, _unlcokMeta);
+				BundleManager.Instance.Unlock(_bundleName, _unlockMeta);
 			}
 			return _done;
 		}
