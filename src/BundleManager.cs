@@ -21,11 +21,11 @@ public class BundleManager : MonoBehaviour {
     /// Maps each bundle to its full dependency list, already remapped to variant names.
     /// </summary>
     Dictionary<string, string[]> _dependencies = new Dictionary<string, string[]>();
-    Dictionary<string, AssetBundleVariants> _bundleVarients = new Dictionary<string, AssetBundleVariants>();
+    Dictionary<string, AssetBundleVariants> _bundleVariants = new Dictionary<string, AssetBundleVariants>();
     /// <summary>
     /// Cache of RemapVariantName results. Entries are never removed.
     /// </summary>
-    Dictionary<string, string> _bundleToVarient = new Dictionary<string, string>();
+    Dictionary<string, string> _bundleToVariant = new Dictionary<string, string>();
     Dictionary<string, AssetBundles.RemoteBundleInfo> storedList = new Dictionary<string, AssetBundles.RemoteBundleInfo>();
     bool _isDownloadedBundleListCacheDirty = false;
 
@@ -138,7 +138,7 @@ public class BundleManager : MonoBehaviour {
         string bundleNameWithVariant;
         // Cached answers win, so later changes to activeVariants do not affect names already
         // mapped.
-        if (this._bundleToVarient.TryGetValue(bundleName, out bundleNameWithVariant)) {
+        if (this._bundleToVariant.TryGetValue(bundleName, out bundleNameWithVariant)) {
             return bundleNameWithVariant;
         }
 
@@ -193,7 +193,7 @@ public class BundleManager : MonoBehaviour {
             bundleNameWithVariant = bundleName;
         }
 
-        _bundleToVarient[bundleName] = bundleNameWithVariant;
+        _bundleToVariant[bundleName] = bundleNameWithVariant;
         return bundleNameWithVariant;
     }
 
@@ -369,9 +369,9 @@ public class BundleManager : MonoBehaviour {
                 // 1. build AssetBundleVariants
                 string pureBundleName = GetPureBundleName(key);
                 AssetBundleVariants variantsList;
-                if (!this._bundleVarients.TryGetValue(pureBundleName, out variantsList)) {
+                if (!this._bundleVariants.TryGetValue(pureBundleName, out variantsList)) {
                     variantsList = new AssetBundleVariants(pureBundleName);
-                    this._bundleVarients.Add(pureBundleName, variantsList);
+                    this._bundleVariants.Add(pureBundleName, variantsList);
                 }
                 // Starts as the remote entry. It is replaced below by the stored entry when the
                 // local file still matches, so its downloaded flag reflects the local state.
@@ -460,7 +460,7 @@ public class BundleManager : MonoBehaviour {
                         value.compressedSize = discoverItem0.compressedSize;
 
                         string pureBundleName = GetPureBundleName(key);
-                        _bundleVarients[pureBundleName].variantsStats[key] = value;
+                        _bundleVariants[pureBundleName].variantsStats[key] = value;
                     }
                 }
 
@@ -478,7 +478,7 @@ public class BundleManager : MonoBehaviour {
                     var discoverItem0 = kv.Value;
                     if (!storedList.ContainsKey(key)) {
                         storedListChanged = true;
-                        // New entries are the same objects held in _bundleVarients, so a change
+                        // New entries are the same objects held in _bundleVariants, so a change
                         // made through one map shows in the other.
                         storedList[key] = discoverItem0;
                         // Sums the uncompressed size of every bundle not yet in storedList, for
@@ -564,7 +564,7 @@ public class BundleManager : MonoBehaviour {
 
         // Pre-seeds the variant cache so the manifest name resolves to itself, including after the
         // manifest object is released.
-        _bundleToVarient[_manifestAssetName] = _manifestAssetName;
+        _bundleToVariant[_manifestAssetName] = _manifestAssetName;
 
         if (!storedList.ContainsKey(_manifestAssetName)) {
             string err = string.Format("{0} No manifest bundle found", _logTag);
@@ -629,7 +629,7 @@ public class BundleManager : MonoBehaviour {
             }
 
             // Remaps every stored bundle while the manifest is loaded, so each answer lands in
-            // _bundleToVarient. Once _assetBundleManifest is cleared below, RemapVariantName can
+            // _bundleToVariant. Once _assetBundleManifest is cleared below, RemapVariantName can
             // only answer from that cache, except for the manifest's own name.
             this.RemapVariantName(key);
             // Dependencies are rewritten in place to their chosen variant names. Bundles without
@@ -1198,7 +1198,7 @@ public class BundleManager : MonoBehaviour {
         }
 
         // Throws KeyNotFoundException for a pure name that list.json did not contain.
-        var bundleVariantsList = this._bundleVarients[pureBundleName];
+        var bundleVariantsList = this._bundleVariants[pureBundleName];
         Dictionary<string, AssetBundles.RemoteBundleInfo> variantsInfoList = bundleVariantsList.variantsStats;
         foreach (KeyValuePair<string, AssetBundles.RemoteBundleInfo> kv in variantsInfoList) {
             string key = kv.Key;
@@ -1617,7 +1617,7 @@ public class BundleManager : MonoBehaviour {
         }
 
         string pureName = GetPureBundleName(bundleName);
-        return _bundleVarients.ContainsKey(pureName);
+        return _bundleVariants.ContainsKey(pureName);
     }
 
     static public bool IsBundleExists(string bundleName) {
@@ -1670,15 +1670,15 @@ public class BundleManager : MonoBehaviour {
 
         string pureName = GetPureBundleName(bundleName);
         AssetBundleVariants variantsList = null;
-        if (!_bundleVarients.TryGetValue(pureName, out variantsList)) {
+        if (!_bundleVariants.TryGetValue(pureName, out variantsList)) {
             return false;
         }
 
         Dictionary<string, AssetBundles.RemoteBundleInfo> variantsInfoList = variantsList.variantsStats;
         // Every variant of the pure name must be downloaded, not only the one that would be
         // loaded.
-        foreach (AssetBundles.RemoteBundleInfo varaintInfo in variantsInfoList.Values) {
-            if (!varaintInfo.downloaded) {
+        foreach (AssetBundles.RemoteBundleInfo variantInfo in variantsInfoList.Values) {
+            if (!variantInfo.downloaded) {
                 return false;
             }
         }
