@@ -122,7 +122,7 @@ public class DownloadWorker {
 				}
 			}
 			_request.Callback = (originalRequest, response) => {
-				var reqetstCanceled = false;
+				var requestCanceled = false;
 				try {
 					if (Result.Finished) {
 						return;
@@ -149,7 +149,7 @@ public class DownloadWorker {
 							Result.OnSuccess(_callback);
 							return;
 						}
-						reqetstCanceled = true;
+						requestCanceled = true;
 						throw new Exception(string.Format("{0} Requested range not satisfiable", _logTag));
 					}
 					// A 200 answer to a Range request carries the whole file, which is then
@@ -163,7 +163,7 @@ public class DownloadWorker {
 						}
 					} else {
 						if (resumePos > 0 && response.HasHeaderWithValue("accept-ranges", "none")) {
-							reqetstCanceled = true;
+							requestCanceled = true;
 							_resumeSupported = false;
 							throw new Exception(string.Format("{0} Server doesn't supports the 'Range' header! The file can't be downloaded in parts.", _logTag));
 						}
@@ -182,7 +182,7 @@ public class DownloadWorker {
 								// The reply must start exactly at resumePos before we append.
 								var receivedRange = response.GetRange();
 								if (receivedRange == null || !receivedRange.IsValid || receivedRange.FirstBytePos != resumePos) {
-									reqetstCanceled = true;
+									requestCanceled = true;
 									throw new Exception(string.Format("{0} Received range is invalid: {1}", _logTag, receivedRange));
 								}
 								_localStream = File.Open(_localPath, FileMode.Append);
@@ -207,7 +207,7 @@ public class DownloadWorker {
 						return;
 					}
 					// A rejected range makes the partial file useless.
-					if (reqetstCanceled) {
+					if (requestCanceled) {
 						BundleFileUtil.SafeDeleteFile(_localPath);
 						if (BundleFileUtil.SafeDeleteFile(_resumeMetaPath) && _traceResumable) {
 							UnityEngine.Debug.LogFormat("{0} Deleted resumable", _logTag);

@@ -251,7 +251,7 @@ public class DownloadWorkerCached {
 				}
 			}
 			_request.Callback = (originalRequest, response) => {
-				var reqetstCanceled = false;
+				var requestCanceled = false;
 				try {
 					// Late callbacks after completion or a restart are ignored so that results are
 					// not reported twice.
@@ -291,7 +291,7 @@ public class DownloadWorkerCached {
 							Result.OnSuccess(_callback);
 							return;
 						}
-						reqetstCanceled = true;
+						requestCanceled = true;
 						throw new Exception(string.Format("{0} Requested range not satisfiable", _logTag));
 					}
 					// Received partial content is unwanted when we haven't already downloaded something
@@ -307,7 +307,7 @@ public class DownloadWorkerCached {
 					} else {
 						if (resumePos > 0 && response.HasHeaderWithValue("accept-ranges", "none")) {
 							// Range is not supported on server side
-							reqetstCanceled = true;
+							requestCanceled = true;
 							_resumeSupported = false;
 							throw new Exception(string.Format("{0} Server doesn't supports the 'Range' header! The file can't be downloaded in parts.", _logTag));
 						}
@@ -331,7 +331,7 @@ public class DownloadWorkerCached {
 								// Check Content-Range
 								var receivedRange = response.GetRange();
 								if (receivedRange == null || !receivedRange.IsValid || receivedRange.FirstBytePos != resumePos) {
-									reqetstCanceled = true;
+									requestCanceled = true;
 									throw new Exception(string.Format("{0} Received range is invalid: {1}", _logTag, receivedRange));
 								}
 								_localStream = File.Open(_localPath, FileMode.Append);
@@ -372,7 +372,7 @@ public class DownloadWorkerCached {
 						return;
 					}
 					// Delete when fatal error occur (There is no need this file)
-					if (reqetstCanceled) {
+					if (requestCanceled) {
 						BundleFileUtil.SafeDeleteFile(_localPath);
 						if (BundleFileUtil.SafeDeleteFile(_resumeMetaPath) && _traceResumable) {
 							UnityEngine.Debug.LogFormat("{0} Deleted resumable", _logTag);
