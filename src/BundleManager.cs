@@ -393,31 +393,31 @@ public class BundleManager : MonoBehaviour {
                 if (_logV) Debug.LogFormat("{0} Removing bundles..", _logTag);
                 var baseDir = AssetBundles.BundleFileUtil.GetRealBundleDir();
                 var removeList = new List<string>();
-                string tailPath0 = System.IO.Path.GetFullPath(baseDir);
+                string rootPath = System.IO.Path.GetFullPath(baseDir);
                 foreach (var kv in storedList) {
                     var key = kv.Key;
                     var value = kv.Value;
 
-                    AssetBundles.RemoteBundleInfo discoverItem0;
+                    AssetBundles.RemoteBundleInfo remoteItem;
                     bool exists = true;
                     // A stored bundle is kept only if the server still lists it with the same size
                     // and all three hashes. Otherwise its file and its hash file are deleted.
-                    if (remoteList.TryGetValue(key, out discoverItem0)) {
-                        if (exists && discoverItem0.originalSize != value.originalSize) {
+                    if (remoteList.TryGetValue(key, out remoteItem)) {
+                        if (exists && remoteItem.originalSize != value.originalSize) {
                             exists = false;
-                            if (_logI) Debug.LogWarningFormat("{0} ! size: '{1}' {2}/{3}", _logTag, key, value.originalSize, discoverItem0.originalSize);
+                            if (_logI) Debug.LogWarningFormat("{0} ! size: '{1}' {2}/{3}", _logTag, key, value.originalSize, remoteItem.originalSize);
                         }
-                        if (exists && discoverItem0.af_hash != value.af_hash) {
+                        if (exists && remoteItem.af_hash != value.af_hash) {
                             exists = false;
-                            if (_logI) Debug.LogWarningFormat("{0} ! af_hash: '{1}' {2}/{3}", _logTag, key, value.af_hash, discoverItem0.af_hash);
+                            if (_logI) Debug.LogWarningFormat("{0} ! af_hash: '{1}' {2}/{3}", _logTag, key, value.af_hash, remoteItem.af_hash);
                         }
-                        if (exists && discoverItem0.tt_hash != value.tt_hash) {
+                        if (exists && remoteItem.tt_hash != value.tt_hash) {
                             exists = false;
-                            if (_logI) Debug.LogWarningFormat("{0} ! tt_hash: '{1}' {2}/{3}", _logTag, key, value.tt_hash, discoverItem0.tt_hash);
+                            if (_logI) Debug.LogWarningFormat("{0} ! tt_hash: '{1}' {2}/{3}", _logTag, key, value.tt_hash, remoteItem.tt_hash);
                         }
-                        if (exists && discoverItem0.md_hash != value.md_hash) {
+                        if (exists && remoteItem.md_hash != value.md_hash) {
                             exists = false;
-                            if (_logI) Debug.LogWarningFormat("{0} ! md_hash: '{1}' {2}/{3}", _logTag, key, value.md_hash, discoverItem0.md_hash);
+                            if (_logI) Debug.LogWarningFormat("{0} ! md_hash: '{1}' {2}/{3}", _logTag, key, value.md_hash, remoteItem.md_hash);
                         }
                     } else {
                         exists = false;
@@ -437,13 +437,13 @@ public class BundleManager : MonoBehaviour {
                         // Walks up from the deleted file's folder, removing each folder left
                         // empty. It stops at the first non-empty folder or at the bundle root.
                         string tailPath = System.IO.Path.GetFullPath(tailDir.ToString());
-                        while (tailPath.Length > tailPath0.Length) {
+                        while (tailPath.Length > rootPath.Length) {
                             var dirs = System.IO.Directory.GetDirectories(tailDir.ToString());
                             if (dirs.Length == 0) {
                                 var files = System.IO.Directory.GetFiles(tailDir.ToString());
                                 if (files.Length == 0) {
                                     System.IO.Directory.Delete(tailDir.ToString());
-                                    if (_logI) Debug.LogWarningFormat("{0} (-) {1}", _logTag, tailPath.Substring(tailPath0.Length));                                    
+                                    if (_logI) Debug.LogWarningFormat("{0} (-) {1}", _logTag, tailPath.Substring(rootPath.Length));                                    
                                     tailDir = System.IO.Directory.GetParent(tailDir.ToString());
                                     tailPath = System.IO.Path.GetFullPath(tailDir.ToString());
                                 } else {
@@ -456,8 +456,8 @@ public class BundleManager : MonoBehaviour {
                     } else {
                         // A kept bundle takes the remote URL and download size. Its local size and
                         // hashes already match.
-                        value.url = discoverItem0.url;
-                        value.compressedSize = discoverItem0.compressedSize;
+                        value.url = remoteItem.url;
+                        value.compressedSize = remoteItem.compressedSize;
 
                         string pureBundleName = GetPureBundleName(key);
                         _bundleVariants[pureBundleName].variantsStats[key] = value;
@@ -475,15 +475,15 @@ public class BundleManager : MonoBehaviour {
 
                 foreach (var kv in remoteList) {
                     var key = kv.Key;
-                    var discoverItem0 = kv.Value;
+                    var remoteItem = kv.Value;
                     if (!storedList.ContainsKey(key)) {
                         storedListChanged = true;
                         // New entries are the same objects held in _bundleVariants, so a change
                         // made through one map shows in the other.
-                        storedList[key] = discoverItem0;
+                        storedList[key] = remoteItem;
                         // Sums the uncompressed size of every bundle not yet in storedList, for
                         // the disk check below.
-                        requiredSpace += discoverItem0.originalSize;
+                        requiredSpace += remoteItem.originalSize;
                     }
                 }
             }
@@ -506,40 +506,40 @@ public class BundleManager : MonoBehaviour {
             var markFilePaths = System.IO.Directory.GetFiles(tempBundleDir, "*" + AssetBundles.BundleFileUtil.resumeSuffix);
             foreach (var markFilePath in markFilePaths) {
                 // Backslashes are normalised so the file name can be cut at the last '/'.
-                string mfp2 = markFilePath.Replace("\\", "/");
-                string bundleTempFilePath2 = mfp2.Substring(0, mfp2.Length - AssetBundles.BundleFileUtil.resumeSuffix.Length);
+                string markPath = markFilePath.Replace("\\", "/");
+                string bundleTempFilePath = markPath.Substring(0, markPath.Length - AssetBundles.BundleFileUtil.resumeSuffix.Length);
                 try {
-                    var markLines = System.IO.File.ReadAllLines(mfp2);
+                    var markLines = System.IO.File.ReadAllLines(markPath);
                     string bundleName = markLines[0];
                     bool resumable = true;
-                    if (!System.IO.File.Exists(bundleTempFilePath2)) {
+                    if (!System.IO.File.Exists(bundleTempFilePath)) {
                         resumable = false;
                         if (_logI) Debug.LogWarningFormat("{0} Invalid resumable: '{1}'", _logTag, bundleName);
                     } else {
                         // Check af_hash md_hash
-                        int index = bundleTempFilePath2.LastIndexOf('/');
-                        string bundleTempFileName = bundleTempFilePath2.Substring(index + 1);
+                        int index = bundleTempFilePath.LastIndexOf('/');
+                        string bundleTempFileName = bundleTempFilePath.Substring(index + 1);
                         // The temp file name starts with '<af_hash>-<md_hash>'. A partial file is
                         // kept only if both hashes still match the stored entry.
                         string[] parts = bundleTempFileName.Split('-');
-                        string resumebleAfHash = parts[0];
-                        string resumebleMdHash = parts[1];
+                        string resumableAfHash = parts[0];
+                        string resumableMdHash = parts[1];
                         if (AssetBundles.BundleFileUtil.traceResumable) {
-                            if (_logV) Debug.LogFormat("{0} af_hash for resumable '{1}' = {2}", _logTag, bundleName, resumebleAfHash);
-                            if (_logV) Debug.LogFormat("{0} md_hash for resumable '{1}' = {2}", _logTag, bundleName, resumebleMdHash);
+                            if (_logV) Debug.LogFormat("{0} af_hash for resumable '{1}' = {2}", _logTag, bundleName, resumableAfHash);
+                            if (_logV) Debug.LogFormat("{0} md_hash for resumable '{1}' = {2}", _logTag, bundleName, resumableMdHash);
                         }
                         AssetBundles.RemoteBundleInfo ari;
-                        resumable = storedList.TryGetValue(bundleName, out ari) && ari.af_hash == resumebleAfHash && ari.md_hash == resumebleMdHash;
+                        resumable = storedList.TryGetValue(bundleName, out ari) && ari.af_hash == resumableAfHash && ari.md_hash == resumableMdHash;
                         if (!resumable && _logI) Debug.LogWarningFormat("{0} Obsolete resumable: '{1}'", _logTag, bundleName);
                     }
 
                     if (!resumable) {
-                        AssetBundles.BundleFileUtil.SafeDeleteFile(bundleTempFilePath2);
-                        AssetBundles.BundleFileUtil.SafeDeleteFile(mfp2);
+                        AssetBundles.BundleFileUtil.SafeDeleteFile(bundleTempFilePath);
+                        AssetBundles.BundleFileUtil.SafeDeleteFile(markPath);
                     }
                 } catch (Exception) {
-                    AssetBundles.BundleFileUtil.SafeDeleteFile(bundleTempFilePath2);
-                    AssetBundles.BundleFileUtil.SafeDeleteFile(mfp2);
+                    AssetBundles.BundleFileUtil.SafeDeleteFile(bundleTempFilePath);
+                    AssetBundles.BundleFileUtil.SafeDeleteFile(markPath);
                     continue;
                 }
             }
