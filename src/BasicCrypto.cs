@@ -14,36 +14,35 @@ public class BasicCrypto
 	public static byte[] HexStringToBytes(string hex)
 	{
 		int length = hex.Length / 2;
-		int length1 = length * 2;
-		byte[] num = new byte[length];
-		for (int i = 0; i < length1; i++)
+		int hexLength = length * 2;
+		byte[] bytes = new byte[length];
+		for (int i = 0; i < hexLength; i++)
 		{
 			char chr = hex[i];
-			int num1;
+			int nibble;
 			if (chr >= '0' && chr <= '9')
 			{
-				num1 = chr - 48;
+				nibble = chr - '0';
 			}
 			else
 			{
-				num1 = (chr | ' ') - 97 + 10;
+				nibble = (chr | ' ') - 'a' + 10;
 			}
 			if ((i & 1) == 0)
 			{
-				num1 <<= 4;
+				nibble <<= 4;
 			}
-			num[i / 2] = (byte)(num[i / 2] | num1);
+			bytes[i / 2] = (byte)(bytes[i / 2] | nibble);
 		}
-		return num;
+		return bytes;
 	}
 
 	public static string BytesToHexString(byte[] bytes)
 	{
 		StringBuilder stringBuilder = new StringBuilder();
-		for (int i = 0; i < (int)bytes.Length; i++)
+		for (int i = 0; i < bytes.Length; i++)
 		{
-			byte num = bytes[i];
-			stringBuilder.Append(num.ToString("x2"));
+			stringBuilder.Append(bytes[i].ToString("x2"));
 		}
 		return stringBuilder.ToString();
 	}
@@ -66,13 +65,13 @@ public class BasicCrypto
         byte[] iV = null;
 		if (BasicCrypto.ExposeIV)
 		{
-			int num = expandedData[(int)expandedData.Length - 1];
-			int length = (int)expandedData.Length - 1 - num;
-			iV = new byte[num];
-			Array.Copy(expandedData, length, iV, 0, num);
-			byte[] numArray = new byte[length];
-			Array.Copy(expandedData, 0, numArray, 0, length);
-			expandedData = numArray;
+			int ivLength = expandedData[expandedData.Length - 1];
+			int length = expandedData.Length - 1 - ivLength;
+			iV = new byte[ivLength];
+			Array.Copy(expandedData, length, iV, 0, ivLength);
+			byte[] cipherBytes = new byte[length];
+			Array.Copy(expandedData, 0, cipherBytes, 0, length);
+			expandedData = cipherBytes;
 		}
 		RijndaelManaged rijndaelManaged = new RijndaelManaged();
 		try
@@ -89,20 +88,20 @@ public class BasicCrypto
 			ICryptoTransform cryptoTransform = rijndaelManaged.CreateDecryptor();
 			try
             {
-                byte[] numArray1 = cryptoTransform.TransformFinalBlock(expandedData, 0, (int)expandedData.Length);
+                byte[] plainBytes = cryptoTransform.TransformFinalBlock(expandedData, 0, expandedData.Length);
 
                 if (compressSrcDicsBits > 0)
                 {
-                    numArray1 = LzmaUtil.Do(numArray1, false, 0, null);
+                    plainBytes = LzmaUtil.Do(plainBytes, false, 0, null);
                 }
 
-                return numArray1;
+                return plainBytes;
 			}
 			finally
 			{
 				if (cryptoTransform != null)
 				{
-					((IDisposable)cryptoTransform).Dispose();
+					cryptoTransform.Dispose();
 				}
 			}
 		}
@@ -110,15 +109,15 @@ public class BasicCrypto
 		{
 			if (rijndaelManaged != null)
 			{
-				((IDisposable)rijndaelManaged).Dispose();
+				rijndaelManaged.Dispose();
 			}
 		}
 	}
 
 	public static string DecryptEx(string key, string enc, int compressSrcDicsBits, int compressEncDicsBits)
 	{
-		byte[] numArray = Convert.FromBase64String(enc);
-		byte[] bytes = BasicCrypto.DecryptEx(key, numArray, compressSrcDicsBits, compressEncDicsBits);
+		byte[] encBytes = Convert.FromBase64String(enc);
+		byte[] bytes = BasicCrypto.DecryptEx(key, encBytes, compressSrcDicsBits, compressEncDicsBits);
 		return Encoding.UTF8.GetString(bytes);
 	}
 
@@ -146,26 +145,26 @@ public class BasicCrypto
 			ICryptoTransform cryptoTransform = rijndaelManaged.CreateEncryptor();
 			try
 			{
-				byte[] numArray = cryptoTransform.TransformFinalBlock(srcBytes, 0, (int)srcBytes.Length);
+				byte[] encBytes = cryptoTransform.TransformFinalBlock(srcBytes, 0, srcBytes.Length);
 				if (BasicCrypto.ExposeIV)
 				{
-					byte[] length = new byte[(int)numArray.Length + (int)rijndaelManaged.IV.Length + 1];
-					Array.Copy(numArray, 0, length, 0, (int)numArray.Length);
-					Array.Copy(rijndaelManaged.IV, 0, length, (int)numArray.Length, (int)rijndaelManaged.IV.Length);
-					length[(int)length.Length - 1] = (byte)((int)rijndaelManaged.IV.Length);
-					numArray = length;
+					byte[] withIV = new byte[encBytes.Length + rijndaelManaged.IV.Length + 1];
+					Array.Copy(encBytes, 0, withIV, 0, encBytes.Length);
+					Array.Copy(rijndaelManaged.IV, 0, withIV, encBytes.Length, rijndaelManaged.IV.Length);
+					withIV[withIV.Length - 1] = (byte)rijndaelManaged.IV.Length;
+					encBytes = withIV;
 				}
 				if (compressEncDicsBits > 0)
 				{
-					numArray = LzmaUtil.Do(numArray, true, compressEncDicsBits, null);
+					encBytes = LzmaUtil.Do(encBytes, true, compressEncDicsBits, null);
 				}
-				return numArray;
+				return encBytes;
 			}
 			finally
 			{
 				if (cryptoTransform != null)
 				{
-					((IDisposable)cryptoTransform).Dispose();
+					cryptoTransform.Dispose();
 				}
 			}
 		}
@@ -173,7 +172,7 @@ public class BasicCrypto
 		{
 			if (rijndaelManaged != null)
 			{
-				((IDisposable)rijndaelManaged).Dispose();
+				rijndaelManaged.Dispose();
 			}
 		}
 	}
@@ -181,8 +180,8 @@ public class BasicCrypto
 	public static string EncryptEx(string key, string src, int compressSrcDicsBits, int compressEncDicsBits)
 	{
 		byte[] bytes = Encoding.UTF8.GetBytes(src);
-		byte[] numArray = BasicCrypto.EncryptEx(key, bytes, compressSrcDicsBits, compressEncDicsBits);
-		return Convert.ToBase64String(numArray);
+		byte[] encBytes = BasicCrypto.EncryptEx(key, bytes, compressSrcDicsBits, compressEncDicsBits);
+		return Convert.ToBase64String(encBytes);
 	}
 
 	public static string GetDefaultKey()
@@ -191,14 +190,14 @@ public class BasicCrypto
 		MD5CryptoServiceProvider mD5CryptoServiceProvider = new MD5CryptoServiceProvider();
 		try
 		{
-			byte[] numArray = mD5CryptoServiceProvider.ComputeHash(Encoding.UTF8.GetBytes(deviceUniqueIdentifier));
-			return BasicCrypto.BytesToHexString(numArray);
+			byte[] hash = mD5CryptoServiceProvider.ComputeHash(Encoding.UTF8.GetBytes(deviceUniqueIdentifier));
+			return BasicCrypto.BytesToHexString(hash);
 		}
 		finally
 		{
 			if (mD5CryptoServiceProvider != null)
 			{
-				((IDisposable)mD5CryptoServiceProvider).Dispose();
+				mD5CryptoServiceProvider.Dispose();
 			}
 		}
 	}
