@@ -557,7 +557,7 @@ public class BundleManager : MonoBehaviour {
         if (_settings.checkDiskSpaceOnStart) {
             var freeSpace = AssetBundles.BundleFileUtil.GetFreeSpace(_settings.allowExternalStorage);
             if (freeSpace.Value < requiredSpace) {
-                Result.OnError(callback, new AssetBundles.InsufficientDiskSpaceException(requiredSpace, freeSpace.Value, freeSpace.Key, 536870912L));
+                Result.OnError(callback, new AssetBundles.InsufficientDiskSpaceException(requiredSpace, freeSpace.Value, freeSpace.Key, AssetBundles.BundleFileUtil.NegateFreeSpace));
                 yield break;
             }
         }

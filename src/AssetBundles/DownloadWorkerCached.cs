@@ -45,8 +45,8 @@ public class DownloadWorkerCached {
 
 		// Two sidecar files live next to the content: ".resume" marks an unfinished download, and
 		// ".webmeta" holds the header snapshot and sync status.
-		_resumeMetaPath = _localPath + ".resume";
-		_wcacheMetaPath = _localPath + ".webmeta";
+		_resumeMetaPath = _localPath + WebCacheUtil.resumeSuffix;
+		_wcacheMetaPath = _localPath + WebCacheUtil.metaSuffix;
 		_logTag = string.Format("[CachedDownload-{0}]", _contentName);
 		_result = new ResultInfo<DownloadWorkerCached>(this, _logTag);
 	}
@@ -101,10 +101,10 @@ public class DownloadWorkerCached {
 			UnityEngine.Debug.LogFormat("{0} meta - saving Status.Done", _logTag);
 		}
 		CloseResources();
-		meta["__syncTime"] = _currentTick;
-		meta["__fileSize"] = _size;
-		meta["__fileHash"] = BundleFileUtil.GetMD5Hash(_localPath);
-		meta["__status"] = WebCacheUtil.Status.Done;
+		meta[WebCacheUtil.keySyncTime] = _currentTick;
+		meta[WebCacheUtil.keyFileSize] = _size;
+		meta[WebCacheUtil.keyFileHash] = BundleFileUtil.GetMD5Hash(_localPath);
+		meta[WebCacheUtil.keyStatus] = WebCacheUtil.Status.Done;
 		WebCacheUtil.SaveMetaData(_wcacheMetaPath, meta);
 		BundleFileUtil.SafeDeleteFile(_resumeMetaPath);
 	}
@@ -211,9 +211,9 @@ public class DownloadWorkerCached {
 			}
 			// The meta is saved as None before downloading so that an interrupted run is never
 			// read as complete.
-			meta["__syncTime"] = _currentTick;
-			meta["__fileSize"] = _size;
-			meta["__status"] = WebCacheUtil.Status.None;
+			meta[WebCacheUtil.keySyncTime] = _currentTick;
+			meta[WebCacheUtil.keyFileSize] = _size;
+			meta[WebCacheUtil.keyStatus] = WebCacheUtil.Status.None;
 			WebCacheUtil.SaveMetaData(_wcacheMetaPath, meta);
 
 			var resumePos = 0;

@@ -367,11 +367,11 @@ namespace AssetBundles
                 if (sum > thresh)
                 {
                     string dataPath = dir + webCaches[i].relativePath;
-                    string hashPath = dataPath + ".webmeta";
-                    string resumePath = dataPath + ".resume";
+                    string metaPath = dataPath + WebCacheUtil.metaSuffix;
+                    string resumePath = dataPath + WebCacheUtil.resumeSuffix;
                     BundleFileUtil.SafeDeleteFile(dataPath);
                     BundleFileUtil.SafeDeleteFile(resumePath);
-                    BundleFileUtil.SafeDeleteFile(hashPath);
+                    BundleFileUtil.SafeDeleteFile(metaPath);
                     // The total still includes deleted files, so once it is exceeded it stays
                     // exceeded. The log reports sum - sumD as what remains.
                     sumD += webCaches[i].xFileSize;
@@ -395,12 +395,12 @@ namespace AssetBundles
             int basicLength = baseDir.Length;
             // Only files with a meta file are visited. Data files without one are neither counted
             // nor deleted here.
-            string[] metaPaths = System.IO.Directory.GetFiles(dir, "*.webmeta");
+            string[] metaPaths = System.IO.Directory.GetFiles(dir, "*" + WebCacheUtil.metaSuffix);
             for (int i = 0; i < metaPaths.Length; i++)
             {
                 string metaPath = metaPaths[i].Replace('\\', '/');
                 string dataPath = metaPath.Substring(0, metaPath.Length - WebCacheUtil.metaSuffix.Length);
-                string dataTempPath = dataPath + ".resume";
+                string dataTempPath = dataPath + WebCacheUtil.resumeSuffix;
 
                 Dictionary<string, object> meta = WebCacheUtil.LoadMetaData(metaPath);
                 // An unreadable meta file, or a meta file without its data file, removes the data,
