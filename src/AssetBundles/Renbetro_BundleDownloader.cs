@@ -35,8 +35,6 @@ namespace AssetBundles
         private string _logTag;
         private ResultInfo<BundleDownloader> _result;
 
-        private static Comparison<RemoteBundleInfo> me;
-
         public BundleDownloader(string contentName, IEnumerable<RemoteBundleInfo> bundles, int maxNumThreads, bool isLzma, Func<bool> checkInternet, string cryptoKey128)
         {
             _contentName = contentName;
@@ -132,7 +130,7 @@ namespace AssetBundles
                 }
                 // The required space is the sum of uncompressed sizes of pending bundles only. For
                 // example, pending bundles of 300 MB and 200 MB need 500 MB.
-                totalFileSize += (long)info.originalSize;
+                totalFileSize += info.originalSize;
                 _downloadQueue.Enqueue(info);
             }
             
