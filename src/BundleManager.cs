@@ -1335,8 +1335,7 @@ public class BundleManager : MonoBehaviour {
                 return null;
             }
 
-            var asset = ab.LoadAsset(assetName, type);
-            return asset;
+            return ab.LoadAsset(assetName, type);
         } finally {
             // Unlocks only when Lock succeeded, so a failed lock is never released.
             if (ab != null) {
@@ -1383,8 +1382,7 @@ public class BundleManager : MonoBehaviour {
                 return null;
             }
 
-            var assets = ab.LoadAllAssets(type);
-            return assets;
+            return ab.LoadAllAssets(type);
         } finally {
             if (ab != null) {
                 Unlock(bundleName, this);
@@ -1405,8 +1403,7 @@ public class BundleManager : MonoBehaviour {
                 return null;
             }
 
-            string[] assetName = ab.GetAllAssetNames();
-            return assetName;
+            return ab.GetAllAssetNames();
         } finally {
             if (ab != null) {
                 Unlock(bundleName, this);
@@ -1459,8 +1456,7 @@ public class BundleManager : MonoBehaviour {
     // Asset Resource
 
     static public void UnloadAsset(string bundleName, bool unloadAllLoadedObjects) {
-        bool res = BundleTable.ContainsBundle(bundleName);
-        if(res){
+        if(BundleTable.ContainsBundle(bundleName)){
             BundleTable.UnloadAsset(bundleName);
             return;
         }
@@ -1580,15 +1576,15 @@ public class BundleManager : MonoBehaviour {
             return null;
         }
 
-        List<string> array = new List<string>();
-        array.AddRange(storedList.Keys);
+        List<string> names = new List<string>();
+        names.AddRange(storedList.Keys);
 
         if (!withManifestAsset) {
             // The manifest bundle is left out unless it is asked for.
-            array.Remove(_manifestAssetName);
+            names.Remove(_manifestAssetName);
         }
 
-        return array;
+        return names;
     }
 
     static public bool IsBundle(string bundleName) {
@@ -1645,12 +1641,10 @@ public class BundleManager : MonoBehaviour {
             return false;
 
         if(!checkAsset){
-            bool res = BundleTable.ContainsBundle(bundleName);
-            if(res) return true;
+            if(BundleTable.ContainsBundle(bundleName)) return true;
         }
         else{
-            bool res = BundleTable.ContainsBundleAsset(bundleName, assetName);
-            if(res) return true;
+            if(BundleTable.ContainsBundleAsset(bundleName, assetName)) return true;
         }
 
         if (Application.isPlaying) {

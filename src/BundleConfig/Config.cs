@@ -47,8 +47,7 @@ namespace BundleConfig
 		{
 			var result = new Config();
 
-			var rootJsonDic = new System.Collections.Generic.Dictionary<string, object>();
-			rootJsonDic = serverJson;
+			var rootJsonDic = serverJson;
 
 			Type type = typeof( Config );
 			BindingFlags bindingFlags = BindingFlags.Public | BindingFlags.Instance;
