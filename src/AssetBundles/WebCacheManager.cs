@@ -162,7 +162,7 @@ namespace AssetBundles
         /// allowMobile is this resource can be download when connected to metered network?
         /// remoteUrl   url
         /// relativePath unique local relative path (bundlename)
-        /// texture     NULLABLE, pass your instance for WebCacheManger to load the image into. if you don't provide, WebCacheManager will use WWW instead.
+        /// texture     NULLABLE, pass your instance for WebCacheManager to load the image into. if you don't provide, WebCacheManager will use WWW instead.
         /// callback        NULLABLE, what you should do when the resource is available. the param is Texture2D.
         public TextureRequest GetTexture(bool allowMobile, string remoteUrl, string relativePath, Texture2D texture, Action<Texture2D> callback = null)
         {
@@ -173,7 +173,7 @@ namespace AssetBundles
         /// remoteUrl   url
         /// retryPolicy configure retry policy
         /// relativePath unique local relative path (bundlename)
-        /// texture     NULLABLE, pass your instance for WebCacheManger to load the image into. if you don't provide, WebCacheManager will use WWW instead.
+        /// texture     NULLABLE, pass your instance for WebCacheManager to load the image into. if you don't provide, WebCacheManager will use WWW instead.
         /// callback        NULLABLE, what you should do when the resource is available. the param is Texture2D.
         public TextureRequest GetTextureEx(bool allowMobile, string remoteUrl, string relativePath, RetryPolicy retryPolicy, Texture2D texture, Action<Texture2D> callback = null)
         {
