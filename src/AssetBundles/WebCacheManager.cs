@@ -180,7 +180,7 @@ namespace AssetBundles
             TextureRequest request = new TextureRequest();
             // Cancellation is checked only when the download completes. The download itself is not
             // stopped, and a cancelled request never calls the caller's callback.
-            Lock(allowMobile, remoteUrl, relativePath, retryPolicy, new Action<string>((localPath) => {
+            Lock(allowMobile, remoteUrl, relativePath, retryPolicy, (string localPath) => {
                 if(request.isCanceled)
                 {
                     if (logV) Debug.LogFormat("{0} {1} download_cb: caller canceled operation", _logTag, relativePath);
@@ -239,7 +239,7 @@ namespace AssetBundles
                     }
                 }
 
-            }));
+            });
             return request;
         }
 
@@ -318,7 +318,7 @@ namespace AssetBundles
             TVal ret;
             if(!map.TryGetValue(key, out ret))
             {
-                ret = Activator.CreateInstance<TVal>();
+                ret = new TVal();
                 if (init != null) init(key, ret);
                 map[key] = ret;
             }
