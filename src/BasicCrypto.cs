@@ -7,10 +7,6 @@ public class BasicCrypto
 {
 	protected static bool ExposeIV = true;
 
-	public BasicCrypto()
-	{
-	}
-
 	public static byte[] HexStringToBytes(string hex)
 	{
 		int length = hex.Length / 2;

@@ -31,8 +31,6 @@ public class BundleManager : MonoBehaviour {
 
     MethodBase _exclusiveWorkMethod = null;
 
-    public BundleManager() {}
-
     public static BundleManager Instance {
         get {
             // Created lazily and only while playing. In edit mode this returns null unless an
